@@ -13,8 +13,8 @@ namespace CEActDossierManager.Helpers
 			{
 				return errorMessage;
 			}
-			var uri = new UriBuilder(System.Reflection.Assembly.GetExecutingAssembly().Location);
-			var fileName = Path.Combine(Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path)), "Systemfiles\\ErrorTranslations.txt");
+			var uri = new UriBuilder(new Uri(System.Reflection.Assembly.GetExecutingAssembly().Location));
+			var fileName = Path.Combine(Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path)), "Systemfiles", "ErrorTranslations.txt");
 
 			// The file is read again on every call. The first line with exactly one ';' whose key
 			// occurs in the message wins, and lines with other shapes are skipped.

@@ -241,7 +241,7 @@ namespace CEActDossierManager.Services
         /// Builds a flat JSON object from the extracted fields. Process-level fields come first,
         /// then document-level fields. For example, {"Name":"x","Amount":"12"}.
         /// </summary>
-        private string GetDocumentMetadataDictionaryString(
+        internal string GetDocumentMetadataDictionaryString(
             IDocumentProcess docProcess,
             WorkflowDocument doc)
         {
@@ -355,7 +355,7 @@ namespace CEActDossierManager.Services
                 }
                 request.AddParameter("EXTSYS_IdPTenantId", query.EXTSYS_IdPTenantId);
                 request.AddParameter("EXTSYS_Username", query.EXTSYS_Username);
-                request.AddParameter("EXTSYS_VirtualTenantId", query.EXTSYS_VirtualTenantId);
+                request.AddParameter("EXTSYS_VirtualTenantId", query.EXTSYS_VirtualTenantId?.ToString());
                 
                 const int maxRetries = 5;
                 const int delayMs = 2000;
@@ -457,7 +457,7 @@ namespace CEActDossierManager.Services
         /// Uploads one document as multipart form data. It returns the document id, and a success
         /// without an id counts as a failed attempt.
         /// </summary>
-        private Guid SendCreateDocumentRequest(string baseUrl, string apiKey, ExternalSystemCreateDocumentRequestDto requestDto, string file, string userFileName)
+        internal Guid SendCreateDocumentRequest(string baseUrl, string apiKey, ExternalSystemCreateDocumentRequestDto requestDto, string file, string userFileName)
         {
             try
             {
@@ -478,13 +478,14 @@ namespace CEActDossierManager.Services
                 // Explicitly add parameters (sent as form data)
                 request.AddParameter("Document.DossierId", requestDto.DossierId);
                 request.AddParameter("Document.SubsetId", requestDto.SubsetId);
+                request.AddParameter("Document.ParentDocumentId", requestDto.ParentDocumentId?.ToString());
                 foreach (var group in GetExternalGroups(requestDto.EXTSYS_Groups))
                 {
                     request.AddParameter("Document.EXTSYS_Groups", group);
                 }
                 request.AddParameter("Document.EXTSYS_IdPTenantId", requestDto.EXTSYS_IdPTenantId);
                 request.AddParameter("Document.EXTSYS_Username", requestDto.EXTSYS_Username);
-                request.AddParameter("Document.EXTSYS_VirtualTenantId", requestDto.EXTSYS_VirtualTenantId);
+                request.AddParameter("Document.EXTSYS_VirtualTenantId", requestDto.EXTSYS_VirtualTenantId?.ToString());
                 // Null when no fields were extracted.
                 request.AddParameter("Document.MetadataFields", requestDto.MetadataFields);
 
@@ -534,7 +535,7 @@ namespace CEActDossierManager.Services
             }
         }
 
-        private ExternalSystemCreateDocumentRequestDto GenerateCreateDocumentRequestDto(
+        internal ExternalSystemCreateDocumentRequestDto GenerateCreateDocumentRequestDto(
             IDocumentProcess docProcess,
             WorkflowDocument doc,
             int dossierId,

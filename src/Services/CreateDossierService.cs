@@ -300,9 +300,10 @@ namespace CEActDossierManager.Services
                 RestResponse<ExternalSystemCreateDossierResponseDto>? response = null;
 
                 // Up to 5 attempts with a fixed 2000 ms sleep between them. That is at most 8 s of
-                // waiting, plus request time. The sleep ignores the cancellation token.
+                // waiting, plus request time. A cancelled run stops waiting and throws.
                 for (int attempt = 1; attempt <= maxRetries; attempt++)
                 {
+                    _ct.ThrowIfCancellationRequested();
                     response = client.Execute<ExternalSystemCreateDossierResponseDto>(request);
 
                     if (response.IsSuccessful)
@@ -316,7 +317,7 @@ namespace CEActDossierManager.Services
                     if (attempt < maxRetries)
                     {
                         _progress.Report(new ProgressMessage($"Attempt {attempt} failed: {response.StatusCode} - {response.ErrorMessage}. Retrying in {delayMs}ms...", _processId, ProgressTypes.Warning));
-                        Thread.Sleep(delayMs);
+                        _ct.WaitHandle.WaitOne(delayMs);
                     }
                 }
 
@@ -364,6 +365,7 @@ namespace CEActDossierManager.Services
 
                 for (int attempt = 1; attempt <= maxRetries; attempt++)
                 {
+                    _ct.ThrowIfCancellationRequested();
                     response = client.Execute<GetDossierResponseDto>(request);
 
                     if (response.IsSuccessful)
@@ -384,7 +386,7 @@ namespace CEActDossierManager.Services
                     if (attempt < maxRetries)
                     {
                         _progress.Report(new ProgressMessage($"Attempt {attempt} failed: {response.StatusCode} - {response.ErrorMessage}. Retrying in {delayMs}ms...", _processId, ProgressTypes.Warning));
-                        Thread.Sleep(delayMs);
+                        _ct.WaitHandle.WaitOne(delayMs);
                     }
                 }
 
@@ -508,6 +510,7 @@ namespace CEActDossierManager.Services
 
                 for (int attempt = 1; attempt <= maxRetries; attempt++)
                 {
+                    _ct.ThrowIfCancellationRequested();
                     response = client.Execute<ExternalSystemCreateDocumentResponseDto>(request);
 
                     // A success response without a DocumentId is retried like a failure.
@@ -521,7 +524,7 @@ namespace CEActDossierManager.Services
                     if (attempt < maxRetries)
                     {
                         _progress.Report(new ProgressMessage($"Attempt {attempt} failed: {response.StatusCode} - {response.ErrorMessage}. Retrying in {delayMs}ms...", _processId, ProgressTypes.Warning));
-                        Thread.Sleep(delayMs);
+                        _ct.WaitHandle.WaitOne(delayMs);
                     }
                 }
 

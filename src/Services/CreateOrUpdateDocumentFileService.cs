@@ -67,10 +67,11 @@ namespace CEActDossierManager.Services
 
                 RestResponse response = null;
 
-                // 5 attempts with a 2000 ms sleep between them, each up to 30 minutes. The sleep
-                // ignores the cancellation token.
+                // 5 attempts with a 2000 ms wait between them, each up to 30 minutes. A cancelled
+                // run stops waiting and throws.
                 for (int attempt = 1; attempt <= maxRetries; attempt++)
                 {
+                    _ct.ThrowIfCancellationRequested();
                     response = client.Execute(request);
 
                     if (response.IsSuccessful)
@@ -83,7 +84,7 @@ namespace CEActDossierManager.Services
                     if (attempt < maxRetries)
                     {
                         _progress.Report(new ProgressMessage($"Attempt {attempt} failed: {response.StatusCode} - {response.ErrorMessage}. Retrying in {delayMs}ms...", _processId, ProgressTypes.Warning));
-                        Thread.Sleep(delayMs);
+                        _ct.WaitHandle.WaitOne(delayMs);
                     }
                 }
 

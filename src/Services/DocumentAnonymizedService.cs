@@ -155,6 +155,7 @@ namespace CEActDossierManager.Services
 
                 for (int attempt = 1; attempt <= maxRetries; attempt++)
                 {
+                    _ct.ThrowIfCancellationRequested();
                     response = client.Execute(request);
 
                     if (response.IsSuccessful)
@@ -174,7 +175,7 @@ namespace CEActDossierManager.Services
                             _processId,
                             ProgressTypes.Warning));
 
-                        Thread.Sleep(delayMilliseconds);
+                        _ct.WaitHandle.WaitOne(delayMilliseconds);
                     }
                 }
 

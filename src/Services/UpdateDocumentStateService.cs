@@ -105,15 +105,16 @@ namespace CEActDossierManager.Services
 
 				request.AddJsonBody(command);
 
-				// A failing request is tried up to 5 times with a 2000 ms blocking sleep between
-				// tries, so one call can block for about 8 seconds of sleep alone. The
-				// cancellation token is not checked here.
+				// A failing request is tried up to 5 times with a 2000 ms blocking wait between
+				// tries, so one call can block for about 8 seconds of waiting alone. A cancelled
+				// run stops waiting and throws.
 				const int maxAttempts = 5;
 				const int retryDelayMs = 2000;
 				RestResponse? response = null;
 
 				for (int attempt = 1; attempt <= maxAttempts; attempt++)
 				{
+					_ct.ThrowIfCancellationRequested();
 					response = client.Execute(request);
 					if (response.IsSuccessful)
 					{
@@ -126,7 +127,7 @@ namespace CEActDossierManager.Services
 						// This error is reported only between attempts. The last failure is
 						// reported through the thrown exception below.
 						_progress.Report(new ProgressMessage($"Attempt {attempt} failed: {response.StatusCode} - {response.ErrorMessage}. Retrying in {retryDelayMs}ms...", _processId, ProgressTypes.Error));
-						Thread.Sleep(retryDelayMs);
+						_ct.WaitHandle.WaitOne(retryDelayMs);
 					}
 				}
 

@@ -306,11 +306,10 @@ namespace CEActDossierManager.Services
                     _ct.ThrowIfCancellationRequested();
                     response = client.Execute<ExternalSystemCreateDossierResponseDto>(request);
 
-                    if (response.IsSuccessful)
+                    // A success response without a DossierId is retried like a failure.
+                    if (response.IsSuccessful && response.Data?.DossierId != null)
                     {
                         _progress.Report(new ProgressMessage($"SendCreateDossierRequest request to dossierManager sent successfully", _processId));
-                        // Assumes a successful response has a body with a dossier id. A missing id
-                        // throws here, and that error is not retried.
                         return response.Data.DossierId.Value;
                     }
 
@@ -514,7 +513,7 @@ namespace CEActDossierManager.Services
                     response = client.Execute<ExternalSystemCreateDocumentResponseDto>(request);
 
                     // A success response without a DocumentId is retried like a failure.
-                    if (response.IsSuccessful && response.Data.DocumentId != null)
+                    if (response.IsSuccessful && response.Data?.DocumentId != null)
                     {
                         _progress.Report(new ProgressMessage($"Document uploaded with Id: {response.Data.DocumentId.Value}", _processId));
 

@@ -41,6 +41,11 @@ namespace CEActDossierManager.Services
                     throw new Exception($"Exportsettings not set.");
                 }
 
+                if (docProcess.Attachments.Count == 0)
+                {
+                    throw new Exception("No document to export");
+                }
+
                 var auth_settings = settings.AuthenticationSettings as AuthenticationSettings;
                 var documentService = new CreateDossierService(_progress, _processId, _ct);
                 var fileService = new CreateOrUpdateDocumentFileService(_progress, _processId, _ct);

@@ -49,6 +49,11 @@ namespace CEActDossierManager.Services
                     throw new Exception("Exporting multiple documents is not allowed");
                 }
 
+                if (docProcess.Attachments.Count == 0)
+                {
+                    throw new Exception("No document to export");
+                }
+
                 var doc = docProcess.Attachments[0];
                 docProcess.SelectedDocument = doc;
                 

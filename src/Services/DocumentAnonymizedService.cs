@@ -86,16 +86,21 @@ namespace CEActDossierManager.Services
                     doc.Media[0].FileName = doc.Media[0].FileNameUnredacted;
                     string filename = GenerateDocumentPreview(doc);
                     doc.Media[0].FileName = currentFileName;
-                    CreateOrUpdateDocumentFileCommand previewCommand =
-                        service.GenerateCreateOrUpdateDocumentFileCommand(docProcess, FileType.Preview);
-                    service.SendCreateOrUpdateDocumentFileCommandRequest(authSettings.HostName, authSettings.PassWord,
-                        previewCommand, filename);
-
-                    //Delete temporary preview file
-                    if (filename.Contains("_rzp"))
+                    try
                     {
-                        FileHelper fh = new FileHelper(_progress, _processId);
-                        fh.SafeDeleteFile(filename);
+                        CreateOrUpdateDocumentFileCommand previewCommand =
+                            service.GenerateCreateOrUpdateDocumentFileCommand(docProcess, FileType.Preview);
+                        service.SendCreateOrUpdateDocumentFileCommandRequest(authSettings.HostName, authSettings.PassWord,
+                            previewCommand, filename);
+                    }
+                    finally
+                    {
+                        //Delete temporary preview file
+                        if (filename.Contains("_rzp"))
+                        {
+                            FileHelper fh = new FileHelper(_progress, _processId);
+                            fh.SafeDeleteFile(filename);
+                        }
                     }
                 }
 

@@ -246,15 +246,14 @@ namespace CEActDossierManager.Services
             WorkflowDocument doc)
         {
             var metadata = new Dictionary<string, string>();
-            // Dictionary.Add throws on a duplicate key. A field name present at both process and
-            // document level therefore fails the whole export.
+            // A field name present at both process and document level keeps the document's value.
             foreach (var r in docProcess.ExtractionResults.Results)
             {
-                metadata.Add(r.ExtractionField.Name, r.Value);
+                metadata[r.ExtractionField.Name] = r.Value;
             }
             foreach (var r in doc.ExtractionResults.Results)
             {
-                metadata.Add(r.ExtractionField.Name, r.Value);
+                metadata[r.ExtractionField.Name] = r.Value;
             }
             // Null, not "{}", is returned when there are no fields, so an empty metadata form
             // value is sent.
